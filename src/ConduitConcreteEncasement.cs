@@ -28,6 +28,11 @@ namespace ValteVex
                     return Result.Cancelled;
             }
 
+            return Run(commandData);
+        }
+
+        internal Result Run(ExternalCommandData commandData)
+        {
             UIDocument uidoc = commandData.Application.ActiveUIDocument;
             Document doc = uidoc.Document;
 

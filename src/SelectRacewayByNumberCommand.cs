@@ -53,6 +53,11 @@ namespace ValteVex
                 }
             }
 
+            return Run(commandData);
+        }
+
+        internal Result Run(ExternalCommandData commandData)
+        {
             UIDocument uiDoc = commandData?.Application?.ActiveUIDocument;
             if (uiDoc == null)
             {

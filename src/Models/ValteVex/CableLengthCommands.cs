@@ -62,6 +62,11 @@ namespace ValteVex
                     return Autodesk.Revit.UI.Result.Cancelled;
                 }
             }
+            return Run(commandData);
+        }
+
+        internal Result Run(ExternalCommandData commandData)
+        {
             UIDocument uiDoc = commandData?.Application?.ActiveUIDocument;
             if (uiDoc == null)
             {

@@ -69,6 +69,11 @@ namespace ValteVex
                 }
             }
 
+            return Run(commandData);
+        }
+
+        internal Result Run(ExternalCommandData commandData)
+        {
             var uidoc = commandData?.Application?.ActiveUIDocument;
             if (uidoc == null)
             {

@@ -36,6 +36,11 @@ namespace ValteVex
                     return Result.Cancelled;
             }
 
+            return Run(commandData);
+        }
+
+        internal Result Run(ExternalCommandData commandData)
+        {
             // ==============================================================
             // REVIT SETUP
             // ==============================================================

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Sellario.Tests
+{
+    /// <summary>Answers the modal dialogs a command opens, as a user would, from a WinForms timer.</summary>
+    internal sealed class Dialogs : IDisposable
+    {
+        static readonly string ConfigHome = Path.Combine(Path.GetTempPath(), "sellario-tests-" + Guid.NewGuid());
+
+        /// <summary>Keeps the licence and settings files of the tests away from the user's own.</summary>
+        public static void IsolateConfig() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
+
+        readonly Queue<(string Title, Action<Form> Act)> steps;
+        readonly Timer timer = new Timer { Interval = 50 };
+        readonly StringWriter output = new StringWriter();
+        readonly TextWriter console = Console.Out;
+        int ticks;
+
+        /// <summary>Each step waits for the open form with that title, then acts on it.</summary>
+        public Dialogs(params (string Title, Action<Form> Act)[] steps)
+        {
+            IsolateConfig();
+            this.steps = new Queue<(string, Action<Form>)>(steps);
+            Console.SetOut(output);
+            timer.Tick += (s, e) => Step();
+            timer.Start();
+        }
+
+        /// <summary>What the command showed with TaskDialog.</summary>
+        public string Shown => output.ToString();
+
+        void Step()
+        {
+            if (++ticks > 400)
+            {
+                // A dialog nobody expected: close it so that the test fails instead of hanging.
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                    f.Close();
+                return;
+            }
+            if (steps.Count == 0)
+                return;
+            Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Text == steps.Peek().Title);
+            if (form != null)
+                steps.Dequeue().Act(form);
+        }
+
+        public void Dispose()
+        {
+            timer.Dispose();
+            Console.SetOut(console);
+            Assert.Empty(steps.Select(s => s.Title));
+        }
+
+        public static T Find<T>(Control root, Func<T, bool> match = null) where T : Control =>
+            All(root).OfType<T>().First(c => match == null || match(c));
+
+        static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        public static void Type(Form form, int textBoxIndex, string text) =>
+            All(form).OfType<TextBox>().ElementAt(textBoxIndex).Text = text;
+
+        public static void Click(Form form, string buttonText) =>
+            Find<Button>(form, b => b.Text == buttonText).PerformClick();
+
+        public static Result Run(IExternalCommand command, Document doc, params long[] picks)
+        {
+            string message = "";
+            var uiDoc = new UIDocument(doc, picks.Select(id => new ElementId(id)));
+            return command.Execute(new ExternalCommandData(new UIApplication(uiDoc)), ref message, new ElementSet());
+        }
+    }
+}
