@@ -34,6 +34,7 @@ namespace ValteVex
 
             BuildUI();
             UpdateUI();
+            Shown += (s, e) => UpdateUI(); // rows are laid out by visibility, known once shown
         }
 
         // ================= UI =================

@@ -50,8 +50,12 @@ namespace Sellario.Tests
             if (steps.Count == 0)
                 return;
             Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Text == steps.Peek().Title);
-            if (form != null)
-                steps.Dequeue().Act(form);
+            if (form == null)
+                return;
+            // Act from the message queue, not inside Tick: a dialog the action opens runs its own loop,
+            // in which this timer must go on ticking.
+            Action<Form> act = steps.Dequeue().Act;
+            form.BeginInvoke((Action)(() => act(form)));
         }
 
         public void Dispose()
