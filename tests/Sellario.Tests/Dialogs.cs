@@ -77,6 +77,13 @@ namespace Sellario.Tests
         public static void Click(Form form, string buttonText) =>
             Find<Button>(form, b => b.Text == buttonText).PerformClick();
 
+        /// <summary>Answers Mono's open or save file dialog: types the path into its file-name box, then clicks the button.</summary>
+        public static Action<Form> ChooseFile(string path, string button) => f =>
+        {
+            f.Controls.OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).ElementAt(1).Text = path;
+            Click(f, button);
+        };
+
         public static Result Run(IExternalCommand command, Document doc, params long[] picks)
         {
             string message = "";
