@@ -84,11 +84,14 @@ namespace Sellario.Tests
             Click(f, button);
         };
 
+        /// <summary>What Revit hands a command: the model, with the elements the user will pick.</summary>
+        public static ExternalCommandData Data(Document doc, params long[] picks) =>
+            new ExternalCommandData(new UIApplication(new UIDocument(doc, picks.Select(id => new ElementId(id)))));
+
         public static Result Run(IExternalCommand command, Document doc, params long[] picks)
         {
             string message = "";
-            var uiDoc = new UIDocument(doc, picks.Select(id => new ElementId(id)));
-            return command.Execute(new ExternalCommandData(new UIApplication(uiDoc)), ref message, new ElementSet());
+            return command.Execute(Data(doc, picks), ref message, new ElementSet());
         }
     }
 }

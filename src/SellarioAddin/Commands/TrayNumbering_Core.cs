@@ -99,8 +99,13 @@ namespace ValteVex
                 if (string.IsNullOrEmpty(noise))
                     return Result.Cancelled;
 
-                foreach (var tray in trays)
-                    SetStringParam(tray, ParamNoiseRating, noise);
+                using (Transaction tn = new Transaction(doc, "Tray Noise Rating"))
+                {
+                    tn.Start();
+                    foreach (var tray in trays)
+                        SetStringParam(tray, ParamNoiseRating, noise);
+                    tn.Commit();
+                }
             }
 
             // ==============================================================
