@@ -147,7 +147,7 @@ namespace ValteVex
                     for (double m = step; m < lenMeters; m += step)
                     {
                         double param = p0 + ((m / lenMeters) * (p1 - p0));
-                        pts.Add(curve.Evaluate(param, true));
+                        pts.Add(curve.Evaluate(param, false));
                     }
 
                     pts.Add(curve.GetEndPoint(1));
