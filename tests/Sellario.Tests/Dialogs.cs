@@ -84,6 +84,20 @@ namespace Sellario.Tests
             Click(f, button);
         };
 
+        /// <summary>Answers Mono's folder browser: opens the tree down to the folder, selects it, clicks OK.</summary>
+        public static Action<Form> ChooseFolder(string path) => f =>
+        {
+            TreeView tree = Find<TreeView>(f);
+            TreeNode node = null;
+            foreach (string step in new[] { "Desktop", "My Computer", "/" }.Concat(path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)))
+            {
+                node?.Expand();
+                node = (node?.Nodes ?? tree.Nodes).Cast<TreeNode>().First(n => n.Text == step || $"{n.Tag}" == step);
+            }
+            tree.SelectedNode = node;
+            Click(f, "OK");
+        };
+
         /// <summary>What Revit hands a command: the model, with the elements the user will pick.</summary>
         public static ExternalCommandData Data(Document doc, params long[] picks) =>
             new ExternalCommandData(new UIApplication(new UIDocument(doc, picks.Select(id => new ElementId(id)))));
