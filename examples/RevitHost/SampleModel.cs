@@ -24,7 +24,7 @@ namespace RevitHost
                 var conduitType = new ElementType(doc, BuiltInCategory.OST_Conduit, "Rigid Steel Conduit");
                 double diameter = UnitUtils.ConvertToInternalUnits(2, UnitTypeId.Inches);
                 var a = Raceway(new Conduit(doc, Line.CreateBound(M(1, 1, 3), M(4, 1, 3)), diameter), "RD1", "");
-                var fitting = new FamilyInstance(doc, BuiltInCategory.OST_ConduitFitting, M(4, 1, 3), M(4, 1, 3), M(4, 1, 3));
+                var fitting = new FamilyInstance(doc, BuiltInCategory.OST_ConduitFitting, M(4, 1, 3), 2);
                 var b = Raceway(new Conduit(doc, Line.CreateBound(M(4, 1, 3), M(4, 4, 3)), diameter), "RD1", "");
                 var c = Raceway(new Conduit(doc, Line.CreateBound(M(6.5, 1, 3), M(8.5, 1, 3)), diameter), "RD2", "007");
                 a.ConnectorManager.Lookup(1).ConnectTo(fitting.MEPModel.ConnectorManager.Lookup(0));

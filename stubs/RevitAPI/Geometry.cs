@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
-        public static readonly XYZ Zero = new XYZ(0, 0, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
 
         public double X { get; }
@@ -80,8 +79,7 @@ namespace Autodesk.Revit.DB
         {
             XYZ d = end - start;
             double t = Math.Max(0, Math.Min(1, (point - start).DotProduct(d) / d.DotProduct(d)));
-            XYZ onCurve = Evaluate(t, true);
-            return new IntersectionResult { XYZPoint = onCurve, Parameter = t * Length, Distance = onCurve.DistanceTo(point) };
+            return new IntersectionResult { XYZPoint = Evaluate(t, true) };
         }
     }
 
@@ -102,8 +100,6 @@ namespace Autodesk.Revit.DB
     public class IntersectionResult
     {
         public XYZ XYZPoint { get; internal set; }
-        public double Parameter { get; internal set; }
-        public double Distance { get; internal set; }
     }
 
     public class CurveLoop
@@ -115,17 +111,13 @@ namespace Autodesk.Revit.DB
 
     public class Plane
     {
-        public XYZ Normal { get; private set; }
-        public XYZ Origin { get; private set; }
-
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane { Normal = normal, Origin = origin };
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane();
     }
 
     /// <summary>A prism: the profile loops swept along a direction.</summary>
     public class Solid : GeometryObject
     {
         internal List<XYZ> Corners = new List<XYZ>();
-        public double Volume { get; internal set; }
     }
 
     public static class GeometryCreationUtilities
@@ -136,13 +128,6 @@ namespace Autodesk.Revit.DB
             foreach (CurveLoop loop in profileLoops)
             {
                 var pts = loop.Curves.Select(c => c.GetEndPoint(0)).ToList();
-                double area = 0;
-                for (int i = 0; i < pts.Count; i++)
-                {
-                    XYZ a = pts[i], b = pts[(i + 1) % pts.Count];
-                    area += a.X * b.Y - b.X * a.Y;
-                }
-                solid.Volume += Math.Abs(area) / 2 * extrusionDist;
                 solid.Corners.AddRange(pts);
                 solid.Corners.AddRange(pts.Select(p => p + extrusionDir * extrusionDist));
             }

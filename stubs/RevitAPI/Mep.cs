@@ -9,16 +9,13 @@ namespace Autodesk.Revit.DB
     {
         readonly ConnectorSet refs = new ConnectorSet();
 
-        internal Connector(Element owner, XYZ origin)
+        internal Connector(Element owner)
         {
             Owner = owner;
-            Origin = origin;
         }
 
         public Element Owner { get; }
-        public XYZ Origin { get; }
         public ConnectorSet AllRefs => refs;
-        public bool IsConnected => refs.Size > 0;
 
         public void ConnectTo(Connector other)
         {
@@ -32,17 +29,16 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Connector> items = new List<Connector>();
 
-        public int Size => items.Count;
         public void Insert(Connector c) => items.Add(c);
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
     public class ConnectorManager
     {
-        internal ConnectorManager(Element owner, IEnumerable<XYZ> origins)
+        internal ConnectorManager(Element owner, int count)
         {
-            foreach (XYZ p in origins)
-                Connectors.Insert(new Connector(owner, p));
+            for (int i = 0; i < count; i++)
+                Connectors.Insert(new Connector(owner));
         }
 
         public ConnectorSet Connectors { get; } = new ConnectorSet();
@@ -59,7 +55,7 @@ namespace Autodesk.Revit.DB
         {
             this.size = size;
             Location = new LocationCurve { Curve = line };
-            ConnectorManager = new ConnectorManager(this, line.Tessellate());
+            ConnectorManager = new ConnectorManager(this, 2);
         }
 
         public ConnectorManager ConnectorManager { get; }
@@ -78,15 +74,15 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager { get; }
     }
 
-    /// <summary>A placed family: equipment or a fitting, with connectors at the given points.</summary>
+    /// <summary>A placed family: equipment, or a fitting with connectors.</summary>
     public class FamilyInstance : Element
     {
-        public FamilyInstance(Document document, BuiltInCategory category, XYZ point, params XYZ[] connectorPoints)
+        public FamilyInstance(Document document, BuiltInCategory category, XYZ point, int connectorCount = 0)
             : base(document, category)
         {
             Location = new LocationPoint { Point = point };
-            if (connectorPoints.Length > 0)
-                MEPModel = new MEPModel(new ConnectorManager(this, connectorPoints));
+            if (connectorCount > 0)
+                MEPModel = new MEPModel(new ConnectorManager(this, connectorCount));
         }
 
         public MEPModel MEPModel { get; }

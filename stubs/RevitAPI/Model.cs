@@ -111,7 +111,6 @@ namespace Autodesk.Revit.DB
         public string AsString() => StorageType == StorageType.String ? (string)value : null;
         public int AsInteger() => StorageType == StorageType.Integer ? (int)value : 0;
         public double AsDouble() => StorageType == StorageType.Double ? (double)value : 0;
-        public ElementId AsElementId() => StorageType == StorageType.ElementId ? (ElementId)value : ElementId.InvalidElementId;
 
         public bool Set(string v) => Store(StorageType.String, v);
         public bool Set(int v) => Store(StorageType.Integer, v);
@@ -160,7 +159,7 @@ namespace Autodesk.Revit.DB
         public Document Document { get; }
         public ElementId Id { get; }
         public Category Category { get; }
-        public virtual string Name { get; set; } = "";
+        public string Name { get; set; } = "";
         public Location Location { get; protected set; }
         public IEnumerable<Parameter> Parameters => parameters;
 
@@ -228,9 +227,7 @@ namespace Autodesk.Revit.DB
         {
         }
 
-        public Plane Plane { get; private set; }
-
-        public static SketchPlane Create(Document document, Plane plane) => new SketchPlane(document) { Plane = plane };
+        public static SketchPlane Create(Document document, Plane plane) => new SketchPlane(document);
     }
 
     public class DirectShape : Element
@@ -304,10 +301,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name)
         {
             this.document = document;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public void Start()
         {
