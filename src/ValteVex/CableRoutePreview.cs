@@ -57,10 +57,15 @@ namespace ValteVex
 
                 for (int i = 0; i < finalPointChain.Count - 1; i++)
                 {
+                    // Joined raceways share their point: no step to draw there
+                    if (finalPointChain[i].DistanceTo(finalPointChain[i + 1]) < doc.Application.ShortCurveTolerance) continue;
                     Line line = Line.CreateBound(finalPointChain[i], finalPointChain[i + 1]);
+                    // The sketch plane holds the line: level steps keep the horizontal plane, rising ones stand on it
+                    XYZ normal = XYZ.BasisZ - line.Direction * line.Direction.Z;
+                    if (normal.IsZeroLength()) normal = XYZ.BasisX;
                     doc.Create.NewModelCurve(line,
                         SketchPlane.Create(doc,
-                        Plane.CreateByNormalAndOrigin(XYZ.BasisZ, finalPointChain[i])));
+                        Plane.CreateByNormalAndOrigin(normal, finalPointChain[i])));
                 }
 
                 t.Commit();

@@ -173,7 +173,7 @@ namespace ValteVex
                         return;
                     }
 
-                    double baseAmp = cable.GetBaseAmpacity(temp) * finalDerate;
+                    double baseAmp = cable.GetBaseAmpacity(temp);
                     parallel = Math.Max(1,
                         (int)Math.Ceiling(requiredAmps / baseAmp));
 
@@ -200,8 +200,8 @@ namespace ValteVex
 
                     vdrop =
                         (phase == 1)
-                        ? (2 * k * amps * distance / cable.CircularMils)
-                        : (Math.Sqrt(3) * k * amps *
+                        ? (2 * k * (amps / parallel) * distance / cable.CircularMils)
+                        : (Math.Sqrt(3) * k * (amps / parallel) *
                            distance / cable.CircularMils);
 
                     vPercent = vdrop / voltage * 100.0;

@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
+        public static readonly XYZ BasisX = new XYZ(1, 0, 0);
         public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
 
         public double X { get; }
@@ -26,6 +27,7 @@ namespace Autodesk.Revit.DB
 
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public double DistanceTo(XYZ o) => Math.Sqrt((this - o).DotProduct(this - o));
+        public bool IsZeroLength() => DotProduct(this) < 1e-18;
 
         public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
     }
@@ -89,9 +91,12 @@ namespace Autodesk.Revit.DB
         {
         }
 
+        public XYZ Direction => (GetEndPoint(1) - GetEndPoint(0)) * (1 / Length);
+
+        /// <summary>As in Revit, a line shorter than the short-curve tolerance cannot be made.</summary>
         public static Line CreateBound(XYZ start, XYZ end)
         {
-            if (start.DistanceTo(end) < 1e-9)
+            if (start.DistanceTo(end) < ApplicationServices.Application.ShortCurveToleranceFeet)
                 throw new ArgumentException("Curve length is too small.");
             return new Line(start, end);
         }
@@ -111,7 +116,15 @@ namespace Autodesk.Revit.DB
 
     public class Plane
     {
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new Plane();
+        public XYZ Normal { get; private set; }
+        public XYZ Origin { get; private set; }
+
+        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
+        {
+            if (normal.IsZeroLength())
+                throw new ArgumentException("The normal has zero length.");
+            return new Plane { Normal = normal * (1 / Math.Sqrt(normal.DotProduct(normal))), Origin = origin };
+        }
     }
 
     /// <summary>A prism: the profile loops swept along a direction.</summary>

@@ -223,11 +223,16 @@ namespace Autodesk.Revit.DB
 
     public class SketchPlane : Element
     {
-        SketchPlane(Document document) : base(document, null)
+        readonly Plane plane;
+
+        SketchPlane(Document document, Plane plane) : base(document, null)
         {
+            this.plane = plane;
         }
 
-        public static SketchPlane Create(Document document, Plane plane) => new SketchPlane(document);
+        public Plane GetPlane() => plane;
+
+        public static SketchPlane Create(Document document, Plane plane) => new SketchPlane(document, plane);
     }
 
     public class DirectShape : Element
@@ -337,6 +342,7 @@ namespace Autodesk.Revit.DB
         }
 
         public string Title { get; }
+        public ApplicationServices.Application Application { get; } = new ApplicationServices.Application();
         public View ActiveView { get; set; }
         public Creation.Document Create { get; }
         internal Transaction OpenTransaction { get; set; }
@@ -450,6 +456,24 @@ namespace Autodesk.Revit.Creation
             this.document = document;
         }
 
-        public ModelCurve NewModelCurve(Curve curve, SketchPlane sketchPlane) => new ModelCurve(document, curve);
+        /// <summary>As in Revit, the curve must lie in the sketch plane.</summary>
+        public ModelCurve NewModelCurve(Curve curve, SketchPlane sketchPlane)
+        {
+            Plane plane = sketchPlane.GetPlane();
+            if (curve.Tessellate().Any(p => Math.Abs((p - plane.Origin).DotProduct(plane.Normal)) > 1e-9))
+                throw new ArgumentException("Curve must be in the plane.");
+            return new ModelCurve(document, curve);
+        }
+    }
+}
+
+namespace Autodesk.Revit.ApplicationServices
+{
+    public class Application
+    {
+        internal const double ShortCurveToleranceFeet = 0.00256;
+
+        /// <summary>The shortest curve the model takes, in feet (about 0.8 mm).</summary>
+        public double ShortCurveTolerance => ShortCurveToleranceFeet;
     }
 }

@@ -60,6 +60,27 @@ namespace Sellario.Tests
             Assert.Contains("Run this in 3D or plan view.", sheetShown);
         }
 
+        [Fact]
+        public void RoutePreviewDrawsJoinedAndRisingSteps()
+        {
+            double m = UnitUtils.ConvertToInternalUnits(1, UnitTypeId.Meters);
+            using (var t = new Transaction(doc, "raceways"))
+            {
+                t.Start();
+                // RD5 starts where TR1 ends; RD6 rises straight above that point; RD7 is a step up and across.
+                new Autodesk.Revit.DB.Electrical.Conduit(doc, Line.CreateBound(new XYZ(9, 5, 3) * m, new XYZ(9, 6, 3) * m), 0.1).AddParameter("Raceway No", "RD5");
+                new Autodesk.Revit.DB.Electrical.Conduit(doc, Line.CreateBound(new XYZ(9, 5, 4) * m, new XYZ(9, 5, 5) * m), 0.1).AddParameter("Raceway No", "RD6");
+                new Autodesk.Revit.DB.Electrical.Conduit(doc, Line.CreateBound(new XYZ(9, 6, 5) * m, new XYZ(9, 7, 5) * m), 0.1).AddParameter("Raceway No", "RD7");
+                t.Commit();
+            }
+
+            var (result, shown) = Preview("TR1, RD5, RD6, RD7");
+
+            Assert.Equal(Result.Succeeded, result);
+            Assert.Contains("Length: 7.92 ft (2.41 m)", shown);
+            Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(ModelCurve)).Count() - 4);
+        }
+
         /// <summary>Calls the command's own row methods, as its Excel row loop does.</summary>
         static object Call(CableLengthFromExcelCommand command, string method, params object[] args) =>
             typeof(CableLengthFromExcelCommand).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(command, args);
@@ -100,6 +121,18 @@ namespace Sellario.Tests
             var unknown = Row("MDB-01", "NOPE-99", "RD1, XX9");
             Assert.Equal(new[] { "XX9" }, unknown.MissingVias);
             Assert.Null(unknown.To);
+
+            // Short marks, as Revit numbers elements, are no part of a panel name.
+            using (var t = new Transaction(doc, "marks"))
+            {
+                t.Start();
+                new FilteredElementCollector(doc).First(e => e.Name == "MDB-01").AddParameter("Mark", "2");
+                new FilteredElementCollector(doc).First(e => e.LookupParameter("Raceway No")?.AsString() == "TR2").AddParameter("Mark", "3");
+                t.Commit();
+            }
+            var marked = Row("LP-03", "LP-02 EDP", "RD1");
+            Assert.Null(marked.From);
+            Assert.Equal("LP-02", marked.To.Name);
         }
     }
 }

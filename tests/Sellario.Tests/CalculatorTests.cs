@@ -57,6 +57,16 @@ namespace Sellario.Tests
             Assert.Contains("Selection Mode    : Specific size check", specific);
             Assert.Contains("Selected Cable    : 4 AWG AL", specific);
             Assert.Contains("Parallel Runs     : 2", specific);
+            Assert.Contains("Voltage Drop      : 8.80 V (1.83 %)", specific);
+
+            // 65 A at 40 °C: 3 AWG AL carries 75 A x 0.88 = 66 A, so one run is enough.
+            string derated = Calculate(new CableSizeCalculatorCommand(), CableSize, f =>
+            {
+                Dialogs.Type(f, 0, "65");
+                Dialogs.Type(f, 2, "40");
+                Combo(f, 4).SelectedItem = "3 AWG";
+            });
+            Assert.Contains("Parallel Runs     : 1", derated);
 
             foreach (string amps in new[] { "abc", "5000" })
             {

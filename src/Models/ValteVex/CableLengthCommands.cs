@@ -915,7 +915,7 @@ namespace ValteVex
                 }
             }
 
-            // Second pass: contains match (excel has extra chars e.g. "MDBM-2-L&S-01 EDP")
+            // Second pass: leading-part match (excel has extra chars e.g. "MDBM-2-L&S-01 EDP")
             foreach (var e in panelCol)
             {
                 foreach (string pn in paramNames)
@@ -926,7 +926,7 @@ namespace ValteVex
                     if (string.IsNullOrWhiteSpace(val)) continue;
                     string normVal = NormalizeId(val);
                     if (normVal.Length == 0 || normalized.Length == 0) continue;
-                    if (normVal.Contains(normalized) || normalized.Contains(normVal))
+                    if (normVal.StartsWith(normalized, StringComparison.Ordinal) || normalized.StartsWith(normVal, StringComparison.Ordinal))
                         return e;
                 }
             }
@@ -958,7 +958,7 @@ namespace ValteVex
                     if (string.IsNullOrWhiteSpace(val)) continue;
                     string normVal = NormalizeId(val);
                     if (normVal.Length == 0) continue;
-                    if (normVal.Contains(normalized) || normalized.Contains(normVal))
+                    if (normVal.StartsWith(normalized, StringComparison.Ordinal) || normalized.StartsWith(normVal, StringComparison.Ordinal))
                         return e;
                 }
             }
