@@ -204,6 +204,7 @@ namespace ValteVex
             {
                 for (double y = bb.Min.Y; y <= bb.Max.Y; y += step)
                 {
+                    if (!IsInside(boundary, new XYZ(x, y, 0))) continue;
                     XYZ w = new XYZ(x, y, z);
                     double lux = 0;
 
@@ -239,8 +240,15 @@ namespace ValteVex
                     curves.Add(ce.GeometryCurve);
 
             List<XYZ> pts = new List<XYZ>();
-            foreach (Curve c in curves)
-                pts.AddRange(c.Tessellate());
+            while (curves.Count > 0)
+            {
+                // Next the curve with an end nearest the loop's last point, followed from that end
+                XYZ last = pts.Count > 0 ? pts[pts.Count - 1] : curves[0].GetEndPoint(0);
+                Curve c = curves.OrderBy(k => Math.Min(last.DistanceTo(k.GetEndPoint(0)), last.DistanceTo(k.GetEndPoint(1)))).First();
+                curves.Remove(c);
+                IList<XYZ> seg = c.Tessellate();
+                pts.AddRange(last.DistanceTo(c.GetEndPoint(0)) <= last.DistanceTo(c.GetEndPoint(1)) ? seg : seg.Reverse());
+            }
 
             return pts;
         }
@@ -271,13 +279,37 @@ namespace ValteVex
             double zh = UnitUtils.ConvertToInternalUnits(h, UnitTypeId.Meters);
 
             List<XYZ> res = new List<XYZ>();
-            for (int i = 0; i < n; i++)
-                for (int j = 0; j < n && res.Count < q; j++)
-                    res.Add(new XYZ(
-                        bb.Min.X + (bb.Max.X - bb.Min.X) * (i + 0.5) / n,
-                        bb.Min.Y + (bb.Max.Y - bb.Min.Y) * (j + 0.5) / n,
-                        zh));
+            // A finer grid until q of its points lie inside the room
+            for (; res.Count < q; n++)
+            {
+                res.Clear();
+                for (int i = 0; i < n; i++)
+                    for (int j = 0; j < n && res.Count < q; j++)
+                    {
+                        XYZ p = new XYZ(
+                            bb.Min.X + (bb.Max.X - bb.Min.X) * (i + 0.5) / n,
+                            bb.Min.Y + (bb.Max.Y - bb.Min.Y) * (j + 0.5) / n,
+                            zh);
+                        if (IsInside(b, p)) res.Add(p);
+                    }
+            }
             return res;
+        }
+
+        // In plan, p lies inside the boundary loop or on it (crossing count)
+        static bool IsInside(List<XYZ> loop, XYZ p)
+        {
+            bool inside = false;
+            for (int i = 0, k = loop.Count - 1; i < loop.Count; k = i++)
+            {
+                XYZ a = loop[i], c = loop[k];
+                if (Math.Abs((c.X - a.X) * (p.Y - a.Y) - (c.Y - a.Y) * (p.X - a.X)) < 1e-6
+                    && (p.X - a.X) * (p.X - c.X) <= 1e-9 && (p.Y - a.Y) * (p.Y - c.Y) <= 1e-9)
+                    return true;
+                if ((a.Y > p.Y) != (c.Y > p.Y) && p.X < (c.X - a.X) * (p.Y - a.Y) / (c.Y - a.Y) + a.X)
+                    inside = !inside;
+            }
+            return inside;
         }
 
         // ======================== UTILITIES =========================
@@ -341,12 +373,21 @@ namespace ValteVex
             public static IESData Parse(string path)
             {
                 IESData d = new IESData();
+                // The numbers follow the TILT= line: lamps, lumens, candela multiplier, vertical and horizontal
+                // angle counts and 8 more header values, then both angle lists, then the candela values.
+                List<double> n = new List<double>();
+                string tilt = null;
                 foreach (string t in File.ReadAllText(path)
                     .Split(new[] { ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    if (double.TryParse(t, out double v))
-                        d.Candelas.Add(v);
+                    if (t.StartsWith("TILT=")) tilt = t;
+                    else if (tilt != null && double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
+                        n.Add(v);
                 }
+                // TILT=INCLUDE puts its geometry, pair count and the pairs first
+                if (tilt == "TILT=INCLUDE") n = n.Skip(2 + 2 * (int)n.ElementAtOrDefault(1)).ToList();
+                int vertical = (int)n.ElementAtOrDefault(3), horizontal = (int)n.ElementAtOrDefault(4);
+                d.Candelas.AddRange(n.Skip(13 + vertical + horizontal).Take(vertical * horizontal).Select(c => c * n[2]));
                 return d;
             }
         }
