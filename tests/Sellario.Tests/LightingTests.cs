@@ -15,6 +15,7 @@ namespace Sellario.Tests
     public class LightingTests
     {
         static readonly long[] RoomLines = { 1001, 1002, 1003, 1004 };
+        static readonly double M = UnitUtils.ConvertToInternalUnits(1, UnitTypeId.Meters);
         const string Lamp = "IESNA:LM-63-2002\n[TEST] 12345\nTILT=NONE\n1 1000 1 3 1 1 2 0.6 0.6 0\n1 1 40\n0 45 90\n0\n300 200 0\n";
         readonly Document doc = RevitHost.SampleModel.Build();
         readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sellario-light-" + Guid.NewGuid())).FullName;
@@ -80,12 +81,11 @@ namespace Sellario.Tests
         /// <summary>An L-shaped room, 10 m x 8 m less its 5 m x 4 m corner, its lines picked out of order and drawn both ways.</summary>
         long[] LRoom()
         {
-            double m = UnitUtils.ConvertToInternalUnits(1, UnitTypeId.Meters);
             var ends = new[] { (5, 4, 10, 4), (0, 0, 10, 0), (5, 8, 0, 8), (10, 4, 10, 0), (0, 0, 0, 8), (5, 8, 5, 4) };
             using (var t = new Transaction(doc, "room"))
             {
                 t.Start();
-                var ids = ends.Select(e => new ModelCurve(doc, Line.CreateBound(new XYZ(e.Item1, e.Item2, 0) * m, new XYZ(e.Item3, e.Item4, 0) * m)).Id.Value).ToArray();
+                var ids = ends.Select(e => new ModelCurve(doc, Line.CreateBound(new XYZ(e.Item1, e.Item2, 0) * M, new XYZ(e.Item3, e.Item4, 0) * M)).Id.Value).ToArray();
                 t.Commit();
                 return ids;
             }
@@ -94,11 +94,12 @@ namespace Sellario.Tests
         [Fact]
         public void NonRectangularRoomIsDesignedInsideItsBoundary()
         {
-            var (_, shown) = Design(LRoom(), Inputs("100000"), ("Open", Dialogs.ChooseFile(Ies(Lamp), "Open")));
+            long[] lRoom = LRoom();
+            var (_, shown) = Design(lRoom, Inputs("100000"), ("Open", Dialogs.ChooseFile(Ies(Lamp), "Open")));
             Assert.Contains("Area              : 60.00 m²", shown);
 
             string png = Path.Combine(folder, "report.png");
-            var (result, _) = Design(LRoom(), Inputs("300"),
+            var (result, _) = Design(lRoom, Inputs("300"),
                 ("Open", Dialogs.ChooseFile(Ies(Lamp), "Open")), ("Save As", Dialogs.ChooseFile(png, "Save")));
             Assert.Equal(Result.Succeeded, result);
             using (var image = new Bitmap(png))
@@ -108,12 +109,11 @@ namespace Sellario.Tests
                 Assert.Equal(Color.White.ToArgb(), image.GetPixel(900 + 262 + 5, 140 + 197 + 5).ToArgb());
             }
 
-            double ft = UnitUtils.ConvertToInternalUnits(1, UnitTypeId.Meters);
-            var room = new[] { (0, 0), (10, 0), (10, 4), (5, 4), (5, 8), (0, 8) }.Select(p => new XYZ(p.Item1 * ft, p.Item2 * ft, 0)).ToList();
+            var room = new[] { (0, 0), (10, 0), (10, 4), (5, 4), (5, 8), (0, 8) }.Select(p => new XYZ(p.Item1, p.Item2, 0) * M).ToList();
             var lights = (List<XYZ>)typeof(SellarioIESLightingDesigner).GetMethod("GenerateLightGrid", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { room, 9, 3.0 });
             Assert.Equal(9, lights.Count);
-            Assert.DoesNotContain(lights, l => l.X > 5 * ft && l.Y > 4 * ft);
+            Assert.DoesNotContain(lights, l => l.X > 5 * M && l.Y > 4 * M);
         }
     }
 }
