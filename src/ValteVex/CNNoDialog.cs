@@ -48,7 +48,7 @@ namespace ValteVex
             this.ShowInTaskbar = false;
 
             int left = 12;
-            int labelX = 160; // inputs start here
+            int inputX = 160; // inputs start here
             int padding = 12;
 
             // Top: existing info (if any)
@@ -66,8 +66,8 @@ namespace ValteVex
             // ----- Mode radio (EM / EX) -----
             int currentTop = padding + 24; // shift items below note
             var lbl = new Label() { Left = left, Top = currentTop + 4, Text = "Mode:", AutoSize = true };
-            rbEM = new RadioButton() { Left = labelX, Top = currentTop, Width = 150, Text = "EM - Entire loop" };
-            rbEX = new RadioButton() { Left = labelX + 160, Top = currentTop, Width = 200, Text = "EX - Single conduit" };
+            rbEM = new RadioButton() { Left = inputX, Top = currentTop, Width = 150, Text = "EM - Entire loop" };
+            rbEX = new RadioButton() { Left = inputX + 160, Top = currentTop, Width = 200, Text = "EX - Single conduit" };
             this.Controls.Add(lbl);
             this.Controls.Add(rbEM);
             this.Controls.Add(rbEX);
@@ -78,31 +78,31 @@ namespace ValteVex
             // ----- Area Code -----
             currentTop += 32;
             var lblArea = new Label() { Left = left, Top = currentTop, Text = "Area Code:", AutoSize = true };
-            txtArea = new TextBox() { Left = labelX, Top = currentTop - 4, Width = 340 };
+            txtArea = new TextBox() { Left = inputX, Top = currentTop - 4, Width = 340 };
 
             // ----- Noise Rating -----
             currentTop += 32;
             var lblNoise = new Label() { Left = left, Top = currentTop, Text = "Noise Rating:", AutoSize = true };
-            txtNoise = new TextBox() { Left = labelX, Top = currentTop - 4, Width = 340 };
+            txtNoise = new TextBox() { Left = inputX, Top = currentTop - 4, Width = 340 };
 
             // ----- Serial No -----
             currentTop += 32;
             var lblSerial = new Label() { Left = left, Top = currentTop, Text = "Serial No:", AutoSize = true };
-            txtSerial = new TextBox() { Left = labelX, Top = currentTop - 4, Width = 340 };
+            txtSerial = new TextBox() { Left = inputX, Top = currentTop - 4, Width = 340 };
 
             // ----- From ID -----
             currentTop += 32;
             var lblFrom = new Label() { Left = left, Top = currentTop, Text = "From ID:", AutoSize = true };
-            txtFrom = new TextBox() { Left = labelX, Top = currentTop - 4, Width = 340 };
+            txtFrom = new TextBox() { Left = inputX, Top = currentTop - 4, Width = 340 };
 
             // ----- To ID -----
             currentTop += 32;
             var lblTo = new Label() { Left = left, Top = currentTop, Text = "To ID:", AutoSize = true };
-            txtTo = new TextBox() { Left = labelX, Top = currentTop - 4, Width = 340 };
+            txtTo = new TextBox() { Left = inputX, Top = currentTop - 4, Width = 340 };
 
             // Buttons row (single row)
-            btnRun = new Button() { Text = "Run", Left = labelX + 160, Width = 80, Top = currentTop + 44, DialogResult = DialogResult.OK };
-            btnCancel = new Button() { Text = "Cancel", Left = labelX + 250, Width = 80, Top = currentTop + 44, DialogResult = DialogResult.Cancel };
+            btnRun = new Button() { Text = "Run", Left = inputX + 160, Width = 80, Top = currentTop + 44, DialogResult = DialogResult.OK };
+            btnCancel = new Button() { Text = "Cancel", Left = inputX + 250, Width = 80, Top = currentTop + 44, DialogResult = DialogResult.Cancel };
 
             // Add controls
             this.Controls.Add(lblArea);
