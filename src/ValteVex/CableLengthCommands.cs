@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.IFC;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
@@ -94,8 +93,6 @@ namespace ValteVex
                 return Result.Failed;
             }
 
-            excelApp = null;
-            workbook = null;
             CableProgressForm prog = null;
 
             try
@@ -109,7 +106,7 @@ namespace ValteVex
                 var used = ws.UsedRange;
                 int lastRow = used.Rows.Count;
 
-                // Count non-empty data rows first (used for new progress dialog)
+                // Count non-empty data rows first (used for the progress dialog)
                 int totalRows = 0;
                 for (int rowCount = 2; rowCount <= lastRow; rowCount++)
                 {

@@ -42,14 +42,6 @@ namespace Autodesk.Revit.Exceptions
     }
 }
 
-namespace Autodesk.Revit.DB.IFC
-{
-    // Sellario imports this namespace; nothing in it is called.
-    public static class ExporterIFCUtils
-    {
-    }
-}
-
 namespace Autodesk.Revit.UI
 {
     public enum Result
