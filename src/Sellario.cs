@@ -15,7 +15,7 @@ using TextBox = System.Windows.Forms.TextBox;
 
 namespace ValteVex
 {
-    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+    [Transaction(TransactionMode.Manual)]
     public class SellarioIESLightingDesigner : IExternalCommand
     {
         const double WORK_PLANE_M = 0.8;

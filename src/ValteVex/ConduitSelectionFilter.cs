@@ -9,7 +9,7 @@ namespace ValteVex
         {
             if (elem == null) return false;
             if (elem.Category == null) return false;
-            return (elem.Category.Id.Value == (long)Autodesk.Revit.DB.BuiltInCategory.OST_Conduit);
+            return elem.Category.Id.Value == (long)BuiltInCategory.OST_Conduit;
         }
 
         public bool AllowReference(Reference reference, XYZ position)

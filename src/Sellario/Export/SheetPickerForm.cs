@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
 
@@ -7,9 +9,9 @@ namespace ValteVex
     {
         CheckedListBox list;
 
-        public System.Collections.Generic.List<ViewSheet> SelectedSheets { get; } = new System.Collections.Generic.List<ViewSheet>();
+        public List<ViewSheet> SelectedSheets { get; } = new List<ViewSheet>();
 
-        public SheetPickerForm(System.Collections.Generic.IEnumerable<ViewSheet> sheets)
+        public SheetPickerForm(IEnumerable<ViewSheet> sheets)
         {
             Text = "Select Drawing Sheets";
             Width = 520;
@@ -43,8 +45,7 @@ namespace ValteVex
             {
                 foreach (string txt in list.CheckedItems)
                 {
-                    var sheet = System.Linq.Enumerable.First(sheets,
-                        sh => txt.StartsWith(sh.SheetNumber + " – "));
+                    var sheet = sheets.First(sh => txt.StartsWith(sh.SheetNumber + " – "));
                     SelectedSheets.Add(sheet);
                 }
             };
