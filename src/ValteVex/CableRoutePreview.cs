@@ -34,8 +34,7 @@ namespace ValteVex
             }
 
             var raceways = BuildRacewayIndex(doc);
-            var missing = new List<string>();
-            var viaGroups = ResolveVia(raceways, viaStr, out missing);
+            var viaGroups = ResolveVia(raceways, viaStr, out var missing);
 
             if (viaGroups.Count < 2)
             {
@@ -139,8 +138,6 @@ namespace ValteVex
                 }
                 else
                 {
-                    var step = TraySamplingMeters;
-
                     double p0 = curve.GetEndParameter(0);
                     double p1 = curve.GetEndParameter(1);
 
@@ -149,7 +146,7 @@ namespace ValteVex
 
                     pts.Add(curve.GetEndPoint(0));
 
-                    for (double m = step; m < lenMeters; m += step)
+                    for (double m = TraySamplingMeters; m < lenMeters; m += TraySamplingMeters)
                     {
                         double param = p0 + ((m / lenMeters) * (p1 - p0));
                         pts.Add(curve.Evaluate(param, false));
