@@ -98,7 +98,7 @@ namespace ValteVex
             y += 20;
 
             _rows = new CableRowControl[4];
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < _rows.Length; i++)
             {
                 CableRowControl row = new CableRowControl(x, y + i * 26);
                 _rows[i] = row;
@@ -215,9 +215,6 @@ namespace ValteVex
 
             UpdateModeVisibility();
 
-            // result box
-
-            Controls.Add(txtResult);
             // logo picturebox
             picLogo = new PictureBox();
             picLogo.Left = 450;
@@ -641,9 +638,5 @@ namespace ValteVex
     {
         public string Name;
         public double UsableAreaFor3Plus;
-
-        public ConduitSize()
-        {
-        }
     }
 }
