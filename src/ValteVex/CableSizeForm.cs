@@ -116,7 +116,7 @@ namespace ValteVex
             };
             Controls.Add(txtResult);
 
-            // ✅ Logo PictureBox with safe load
+            // Logo PictureBox with safe load
             picLogo = new PictureBox();
             picLogo.Left = 400;
             picLogo.Top = 20;
