@@ -867,6 +867,10 @@ namespace ValteVex
             return new string(chars.ToArray());
         }
 
+        // One ID is the other with extra characters after it (e.g. "MDBM-2-L&S-01 EDP")
+        private static bool SharesLeadingPart(string a, string b)
+            => a.StartsWith(b, StringComparison.Ordinal) || b.StartsWith(a, StringComparison.Ordinal);
+
         /// <summary>
         /// Finds the element for From ID or To ID (e.g. Element ID or Panel Name). Tries Element ID first, then Panel Name, then Name/Mark.
         /// </summary>
@@ -923,7 +927,7 @@ namespace ValteVex
                     if (string.IsNullOrWhiteSpace(val)) continue;
                     string normVal = NormalizeId(val);
                     if (normVal.Length == 0 || normalized.Length == 0) continue;
-                    if (normVal.StartsWith(normalized, StringComparison.Ordinal) || normalized.StartsWith(normVal, StringComparison.Ordinal))
+                    if (SharesLeadingPart(normVal, normalized))
                         return e;
                 }
             }
@@ -955,7 +959,7 @@ namespace ValteVex
                     if (string.IsNullOrWhiteSpace(val)) continue;
                     string normVal = NormalizeId(val);
                     if (normVal.Length == 0) continue;
-                    if (normVal.StartsWith(normalized, StringComparison.Ordinal) || normalized.StartsWith(normVal, StringComparison.Ordinal))
+                    if (SharesLeadingPart(normVal, normalized))
                         return e;
                 }
             }
