@@ -111,7 +111,8 @@ namespace ValteVex
 
             if (File.Exists(logoPath))
             {
-                picLogo.Image = Image.FromFile(logoPath);
+                Image logo = picLogo.Image = Image.FromFile(logoPath);
+                Disposed += (s, e) => logo.Dispose();
             }
             Controls.Add(picLogo);
         }
@@ -208,6 +209,9 @@ namespace ValteVex
                     I = KW * 1000 / (rt3 * V * PF);
                 }
 
+                if (double.IsNaN(I) || double.IsInfinity(I) || double.IsNaN(V) || double.IsInfinity(V))
+                    throw new DivideByZeroException("Enter a voltage and a current other than zero.");
+
                 safeI = I * (1 + SF / 100.0);
 
                 txtResult.Text =
@@ -260,10 +264,11 @@ namespace ValteVex
 
         double Val(string s, double d = 0)
         {
-            double.TryParse(s,
+            if (!double.TryParse(s,
                 NumberStyles.Float,
                 CultureInfo.InvariantCulture,
-                out double v);
+                out double v) && s.Trim() != "")
+                throw new FormatException($"'{s}' is not a number.");
             return v == 0 ? d : v;
         }
 

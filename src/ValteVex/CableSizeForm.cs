@@ -129,7 +129,8 @@ namespace ValteVex
 
             if (File.Exists(logoPath))
             {
-                picLogo.Image = Image.FromFile(logoPath);
+                Image logo = picLogo.Image = Image.FromFile(logoPath);
+                Disposed += (s, e) => logo.Dispose();
             }
 
             Controls.Add(picLogo);

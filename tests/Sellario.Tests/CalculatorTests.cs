@@ -157,6 +157,38 @@ namespace Sellario.Tests
                 });
                 Assert.Contains(expected, result);
             }
+
+            // An empty or misspelt input is named in an error, not computed as zero (a division by zero)
+            foreach (string volts in new[] { "", "4O0" })
+            {
+                Form form = null;
+                Assert.Equal("", Calculate(new PowerCalculatorCommand(), Power,
+                    f => { form = f; Dialogs.Type(f, 0, volts); Dialogs.Type(f, 2, "10"); },
+                    Warning("Calculation Error", () => form.Close())));
+            }
+        }
+
+        [Fact]
+        public void LogoImageIsReleasedWhenTheFormCloses()
+        {
+            const string logo = @"C:\ProgramData\Sellario\Icons\logo.png";
+            using (var bitmap = new System.Drawing.Bitmap(8, 8))
+                bitmap.Save(logo);
+            try
+            {
+                foreach (var (command, title) in new (IExternalCommand, string)[] { (new CableSizeCalculatorCommand(), CableSize),
+                    (new ConduitTrayCalculatorCommand(), ConduitTray), (new PowerCalculatorCommand(), Power), (new SheetExportCommand(), "Sellario – CAD / PDF Export") })
+                {
+                    System.Drawing.Image image = null;
+                    using (new Dialogs((title, f => { image = Dialogs.Find<PictureBox>(f).Image; f.Close(); })))
+                        Dialogs.Run(command, RevitHost.SampleModel.Build());
+                    Assert.Throws<ArgumentException>(() => image.Width);
+                }
+            }
+            finally
+            {
+                System.IO.File.Delete(logo);
+            }
         }
 
         [Fact]

@@ -98,6 +98,8 @@ namespace ValteVex
                     SizeMode = PictureBoxSizeMode.Zoom
                 };
                 this.Controls.Add(logo);
+                System.Drawing.Image image = logo.Image;
+                Disposed += (s, e) => image.Dispose();
             }
 
             Button ok = new Button()

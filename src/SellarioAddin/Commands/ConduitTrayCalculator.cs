@@ -228,7 +228,8 @@ namespace ValteVex
             string logoPath = @"C:\ProgramData\Sellario\Icons\logo.png";
             if (System.IO.File.Exists(logoPath))
             {
-                picLogo.Image = System.Drawing.Image.FromFile(logoPath);
+                System.Drawing.Image logo = picLogo.Image = System.Drawing.Image.FromFile(logoPath);
+                Disposed += (s, e) => logo.Dispose();
             }
 
             Controls.Add(picLogo);
