@@ -219,19 +219,19 @@ namespace ValteVex
                         Parameter pArea = GetParameterInstanceOrType(doc, el, AreaParamName);
                         if (pArea == null) { nullParamCount++; }
                         else if (pArea.IsReadOnly) { readonlyCount++; }
-                        else { TrySetParameter(pArea, areaCode); wroteAny = true; }
+                        else { wroteAny |= TrySetParameter(pArea, areaCode); }
 
                         // Noise Rating
                         Parameter pNoise = GetParameterInstanceOrType(doc, el, NoiseParamName);
                         if (pNoise == null) { nullParamCount++; }
                         else if (pNoise.IsReadOnly) { readonlyCount++; }
-                        else { TrySetParameter(pNoise, noiseRating); wroteAny = true; }
+                        else { wroteAny |= TrySetParameter(pNoise, noiseRating); }
 
                         // Serial No — always write for targets (assign the serial to them)
                         Parameter pSerial = GetParameterInstanceOrType(doc, el, SerialParamName);
                         if (pSerial == null) { nullParamCount++; }
                         else if (pSerial.IsReadOnly) { readonlyCount++; }
-                        else { TrySetParameter(pSerial, serial); wroteAny = true; }
+                        else { wroteAny |= TrySetParameter(pSerial, serial); }
 
                         // From ID
                         if (!string.IsNullOrEmpty(fromId))
@@ -239,7 +239,7 @@ namespace ValteVex
                             Parameter pFromId = GetParameterInstanceOrType(doc, el, FromIdParamName);
                             if (pFromId == null) { nullParamCount++; }
                             else if (pFromId.IsReadOnly) { readonlyCount++; }
-                            else { TrySetParameter(pFromId, fromId); wroteAny = true; }
+                            else { wroteAny |= TrySetParameter(pFromId, fromId); }
                         }
 
                         // To ID
@@ -248,7 +248,7 @@ namespace ValteVex
                             Parameter pToId = GetParameterInstanceOrType(doc, el, ToIdParamName);
                             if (pToId == null) { nullParamCount++; }
                             else if (pToId.IsReadOnly) { readonlyCount++; }
-                            else { TrySetParameter(pToId, toId); wroteAny = true; }
+                            else { wroteAny |= TrySetParameter(pToId, toId); }
                         }
 
                         if (wroteAny) successCount++;
@@ -301,32 +301,31 @@ namespace ValteVex
             return typeElem?.LookupParameter(paramName);
         }
 
-        // Try to set a string parameter respecting storage type.
-        private void TrySetParameter(Parameter p, string value)
+        // Try to set a string parameter respecting storage type; true when the value was set.
+        private bool TrySetParameter(Parameter p, string value)
         {
-            if (p == null) return;
-            if (p.IsReadOnly) return;
+            if (p == null) return false;
+            if (p.IsReadOnly) return false;
+            bool set = false;
             try
             {
                 switch (p.StorageType)
                 {
                     case StorageType.String:
-                        p.Set(value ?? "");
+                        set = p.Set(value ?? "");
                         break;
 
                     case StorageType.Integer:
-                        // try parse int, else fallback to length-based numeric
+                        // set only a whole number; other text leaves the value as it is
                         int ip;
                         if (int.TryParse(value, out ip))
-                            p.Set(ip);
-                        else
-                            p.Set((value ?? "").Length);
+                            set = p.Set(ip);
                         break;
 
                     case StorageType.Double:
                         double dv;
-                        if (double.TryParse(value, out dv)) p.Set(dv);
-                        else if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out dv)) p.Set(dv);
+                        if (double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out dv)) set = p.Set(dv);
+                        else if (double.TryParse(value, NumberStyles.Any, CultureInfo.InvariantCulture, out dv)) set = p.Set(dv);
                         break;
 
                     case StorageType.ElementId:
@@ -336,14 +335,14 @@ namespace ValteVex
                             long idVal;
                             if (long.TryParse(value, out idVal))
                             {
-                                p.Set(new ElementId(idVal));
+                                set = p.Set(new ElementId(idVal));
                             }
                             else
                             {
                                 int intVal;
                                 if (int.TryParse(value, out intVal))
                                 {
-                                    p.Set(new ElementId((long)intVal));
+                                    set = p.Set(new ElementId((long)intVal));
                                 }
                             }
                         }
@@ -356,8 +355,9 @@ namespace ValteVex
             }
             catch
             {
-                // Setting failed (type mismatch or readonly) - swallow exception per flow
+                // Setting failed (type mismatch or readonly) - swallow exception per flow, reported as not set
             }
+            return set;
         }
 
         // Compute next serial by scanning existing Serial No values across project instance elements.

@@ -93,7 +93,9 @@ namespace ValteVex
             finalPoints = new List<XYZ>();
             var processedGroups = viaGroups
                 .Select(g => ExpandRacewayToPoints(g))
+                .Where(g => g.Count > 0) // raceways without a location curve give no points
                 .ToList();
+            if (processedGroups.Count < 2) return 0;
 
             var prev = processedGroups[0]
                 .OrderBy(p => p.DistanceTo(processedGroups[1][0]))

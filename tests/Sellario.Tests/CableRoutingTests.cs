@@ -49,6 +49,17 @@ namespace Sellario.Tests
             Assert.Equal(Result.Cancelled, one);
             Assert.Contains("At least two VIA entries are required.", oneShown);
 
+            // A fitting has no location curve, so it gives the route no point
+            using (var t = new Transaction(doc, "fitting"))
+            {
+                t.Start();
+                doc.GetElement(new ElementId(1007)).AddParameter("Raceway No", "FT1");
+                t.Commit();
+            }
+            var (fitting, fittingShown) = Preview("RD1, FT1");
+            Assert.Equal(Result.Failed, fitting);
+            Assert.Contains("No valid routed chain found.", fittingShown);
+
             using (var t = new Transaction(doc, "sheet view"))
             {
                 t.Start();

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
@@ -154,6 +155,45 @@ namespace Sellario.Tests
             }
         }
 
+        [Fact]
+        public void ConduitRunNumberingSetsNumberParametersOnlyFromNumbers()
+        {
+            long id;
+            using (var t = new Transaction(doc, "number parameters"))
+            {
+                t.Start();
+                var conduit = new Autodesk.Revit.DB.Electrical.Conduit(doc, Line.CreateBound(new XYZ(0, 0, 0), new XYZ(0, 5, 0)), 0.1);
+                conduit.AddParameter("Serial No", 0);
+                conduit.AddParameter("Noise Rating", 12.5);
+                id = conduit.Id.Value;
+                t.Commit();
+            }
+            Parameter Number(string name) => doc.GetElement(new ElementId(id)).LookupParameter(name);
+
+            // Text is not stored in a number, and a conduit where nothing was set is not counted
+            using (var dialogs = new Dialogs(CnNo(false, new[] { "", "12.5", "0", "", "" }, null, "", "A7")))
+            {
+                Assert.Equal(Result.Succeeded, new CNNoCommand().Run(Dialogs.Data(doc, id)));
+                Assert.Contains("Assigned values to 0 conduit element(s).", dialogs.Shown);
+            }
+            Assert.Equal(0, Number("Serial No").AsInteger());
+
+            // The prefill is in the invariant culture: a comma-decimal culture keeps its value
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (new Dialogs(CnNo(false, new[] { "", "12.5", "0", "", "" }, null, null, "7")))
+                    Assert.Equal(Result.Succeeded, new CNNoCommand().Run(Dialogs.Data(doc, id)));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(12.5, Number("Noise Rating").AsDouble());
+            Assert.Equal(7, Number("Serial No").AsInteger());
+        }
+
         static (string, Action<Form>) Numbering(string area, string start, Action<Form> check = null) => ("Tray Numbering", f =>
         {
             check?.Invoke(f);
@@ -165,8 +205,10 @@ namespace Sellario.Tests
         [Fact]
         public void TrayNumberingNumbersThePickedTraysAndWritesTheChosenNoiseRating()
         {
+            Form noiseForm = null;
             var noise = ("Select Noise Rating", (Action<Form>)(f =>
             {
+                noiseForm = f;
                 Dialogs.Find<ComboBox>(f).SelectedItem = "P";
                 Dialogs.Click(f, "OK");
             }));
@@ -175,6 +217,7 @@ namespace Sellario.Tests
                 Assert.Equal(Result.Succeeded, new TrayNumberingCommand().Run(Dialogs.Data(doc, Tray1, Tray2)));
                 Assert.Contains("Success: Tray numbering completed successfully.", dialogs.Shown);
             }
+            Assert.True(noiseForm.IsDisposed);
 
             Assert.Equal(new[] { "5", "ZN-TR5", "P" }, new[] { "Serial No", "Raceway No", "Noise Rating" }.Select(p => Param(Tray1, p)));
             Assert.Equal(new[] { "6", "ZN-TR6", "P" }, new[] { "Serial No", "Raceway No", "Noise Rating" }.Select(p => Param(Tray2, p)));

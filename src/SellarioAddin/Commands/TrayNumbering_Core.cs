@@ -200,9 +200,12 @@ namespace ValteVex
             form.Controls.Add(cb);
             form.Controls.Add(ok);
 
-            return form.ShowDialog() == DialogResult.OK
-                ? cb.SelectedItem.ToString()
-                : null;
+            using (form)
+            {
+                return form.ShowDialog() == DialogResult.OK
+                    ? cb.SelectedItem.ToString()
+                    : null;
+            }
         }
     }
 
