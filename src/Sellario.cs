@@ -38,7 +38,7 @@ namespace ValteVex
                 double area = CalculateAreaSqM(boundary);
                 if (area < 0.1) throw new Exception("Computed area is too small.");
 
-                InputDialog dlg = new InputDialog();
+                using InputDialog dlg = new InputDialog();
                 if (dlg.ShowDialog() != DialogResult.OK) return Result.Cancelled;
 
                 string ies = AskIES();
@@ -71,7 +71,7 @@ namespace ValteVex
                 double min = lux.Min(p => p.Lux);
                 double max = lux.Max(p => p.Lux);
 
-                SaveFileDialog sfd = new SaveFileDialog
+                using SaveFileDialog sfd = new SaveFileDialog
                 {
                     Filter = "PNG Image (*.png)|*.png",
                     FileName = "Sellario_Lighting_Report.png"
@@ -79,12 +79,11 @@ namespace ValteVex
 
                 if (sfd.ShowDialog() != DialogResult.OK) return Result.Cancelled;
 
-                Bitmap img = GenerateReportImage(
+                using (Bitmap img = GenerateReportImage(
                     boundary, lux, area, dlg, Path.GetFileName(ies),
                     data.TotalLumens, UF, qty,
-                    avg, min, max);
-
-                img.Save(sfd.FileName, ImageFormat.Png);
+                    avg, min, max))
+                    img.Save(sfd.FileName, ImageFormat.Png);
                 TaskDialog.Show("Sellario", "Lighting calculation completed successfully.");
 
                 return Result.Succeeded;
@@ -122,9 +121,8 @@ namespace ValteVex
             {
                 g.Clear(Color.White);
 
-                g.DrawString("SELLARIO – LIGHTING CALCULATION REPORT (LUMEN METHOD)",
-                    new Font("Arial", 22, FontStyle.Bold),
-                    Brushes.Black, 40, 30);
+                using (Font title = new Font("Arial", 22, FontStyle.Bold))
+                    g.DrawString("SELLARIO – LIGHTING CALCULATION REPORT (LUMEN METHOD)", title, Brushes.Black, 40, 30);
 
                 int y = 110;
                 DrawKV(g, "Area", $"{area:F2} m²", ref y);
@@ -324,7 +322,7 @@ namespace ValteVex
 
         static string AskIES()
         {
-            OpenFileDialog ofd = new OpenFileDialog { Filter = "IES Files (*.ies)|*.ies" };
+            using OpenFileDialog ofd = new OpenFileDialog { Filter = "IES Files (*.ies)|*.ies" };
             if (ofd.ShowDialog() != DialogResult.OK)
                 throw new Exception("IES file selection is mandatory.");
             return ofd.FileName;
@@ -332,8 +330,10 @@ namespace ValteVex
 
         static void DrawKV(Graphics g, string k, string v, ref int y)
         {
-            g.DrawString(k, new Font("Arial", 11, FontStyle.Bold), Brushes.Black, 60, y);
-            g.DrawString(v, new Font("Arial", 11), Brushes.Black, 300, y);
+            using (Font bold = new Font("Arial", 11, FontStyle.Bold))
+                g.DrawString(k, bold, Brushes.Black, 60, y);
+            using (Font font = new Font("Arial", 11))
+                g.DrawString(v, font, Brushes.Black, 300, y);
             y += 24;
         }
 
@@ -347,8 +347,10 @@ namespace ValteVex
 
         static void DrawLegendBox(Graphics g, int x, int y, Color c, string t)
         {
-            g.FillRectangle(new SolidBrush(c), x, y, 30, 18);
-            g.DrawString(t, new Font("Arial", 10), Brushes.Black, x + 40, y);
+            using (Brush b = new SolidBrush(c))
+                g.FillRectangle(b, x, y, 30, 18);
+            using (Font font = new Font("Arial", 10))
+                g.DrawString(t, font, Brushes.Black, x + 40, y);
         }
 
         static Color FalseColour(double lux, double target)
@@ -431,8 +433,13 @@ namespace ValteVex
             Button ok = new Button { Text = "Design", Left = 90, Top = 125 };
             ok.Click += (a, b) =>
             {
-                TargetLux = double.Parse(lux.Text);
-                MountHeight = double.Parse(h.Text);
+                if (!double.TryParse(lux.Text, out double targetLux) || !double.TryParse(h.Text, out double mountHeight))
+                {
+                    TaskDialog.Show("Sellario Error", "Target lux and mount height must be numbers.");
+                    return;
+                }
+                TargetLux = targetLux;
+                MountHeight = mountHeight;
                 DialogResult = DialogResult.OK;
                 Close();
             };

@@ -64,6 +64,12 @@ namespace Sellario.Tests
             Assert.Equal(Result.Failed, tooSmall);
             Assert.Contains("Sellario Error: Computed area is too small.", shown);
 
+            Form inputs = null;
+            var (notANumber, notANumberShown) = Design(RoomLines, Inputs("abc"), ("Lighting Inputs", f => { inputs = f; f.Close(); }));
+            Assert.Equal(Result.Cancelled, notANumber);
+            Assert.Contains("Sellario Error: Target lux and mount height must be numbers.", notANumberShown);
+            Assert.True(inputs.IsDisposed);
+
             var (noLumens, noLumensShown) = Design(RoomLines, Inputs("300"),
                 ("Open", Dialogs.ChooseFile(Ies("IESNA:LM-63-2002\nTILT=NONE\n"), "Open")));
             Assert.Equal(Result.Failed, noLumens);
